@@ -1,4 +1,3 @@
-using AccLib.BinFile;
 using AccLib.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -23,7 +22,7 @@ namespace AccLib.Model
         }
 
 
-        public BinFile.BinFile BinFile { get; set; }
+        public BinFile BinFile { get; set; }
 
 
         public List<DataSector> FirstSectors { get; set; }
