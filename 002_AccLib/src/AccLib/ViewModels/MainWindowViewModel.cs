@@ -141,8 +141,6 @@ namespace AccLib.ViewModels
             //Get and save all the dates where the day starts in a collection for every day of type loaded
             if (BinFiles.Count > 0)
             {
-                CheckFirmwareVersion();
-
                 foreach(var binfile in BinFiles)
                 {
                     // Create list of a list of sectors presenting the sectors and there respective busy indicator (gaps in data)
@@ -153,6 +151,7 @@ namespace AccLib.ViewModels
                 }
 
                 DeviceType = BinFiles[0].DeviceType;
+                CheckFirmwareVersion();
                 foreach (var binfile in BinFiles)
                 {
                     if (DeviceType != binfile.DeviceType) throw(new FileLoadException("Loaded files must be of the same device type. "));
@@ -213,7 +212,7 @@ namespace AccLib.ViewModels
         {
             if (DeviceType == BinFile.EnumDeviceType.VertexPlus)
             {
-                if (BinFiles[0].BinFileHeader != null)
+                if (BinFiles[0].BinFileHeader.HeaderFound)
                 {
                     if(BinFiles[0].BinFileHeader.FwVersion.Major <= 2 && BinFiles[0].BinFileHeader.FwVersion.Minor <= 1 && BinFiles[0].BinFileHeader.FwVersion.Release < 25)
                     {
