@@ -65,6 +65,7 @@ namespace AccLib.ViewModels
             IsCursorWaiting = true;
 
             //Read data from files for selected day
+            SelectedDayVm.SelectedDay = new Model.SelectedDay(this);
             SelectedDayVm.SelectedDay.Date = selectedDay.Date;
             SelectedDayVm.SelectedDay.GetDataFromBinFiles(false);
 
