@@ -238,6 +238,7 @@ namespace AccLib.Model
 					else if (DailyAccSet.Exist)
 					{
 						strLine += listSeparator + vdAcc[i].ToString("F3", CultureInfo.CurrentCulture);
+						if (oaAcc[i] != null) isDataRecorded = true;
 					}
 				}
 
