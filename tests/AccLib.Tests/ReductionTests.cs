@@ -26,10 +26,11 @@ namespace AccLib.Tests
             vm.ExportVm.IsAccAbsoluteExported = true;
             vm.ExportVm.IsAccVarianceExported = true;
             vm.ExportVm.IsTemperatureExported = true;
+            vm.ExportVm.IsPressureExported = true; // no pressure file: an empty column
             await ExportAs(vm, processed: true);
 
             var csv = Csv(vm.ExportVm.ExportPath, @"MotionData_1234\2024\03 Mar\04\2024-03-04.csv");
-            Assert.Equal(string.Join(Sep, "UTC DateTime", "Acc X [g]", "Acc Y [g]", "Acc Z [g]", "Acc Absolute [g]", "Acc Variance [g^2]", "Temperature [Celsius]"), csv[1]);
+            Assert.Equal(string.Join(Sep, "UTC DateTime", "Acc X [g]", "Acc Y [g]", "Acc Z [g]", "Acc Absolute [g]", "Acc Variance [g^2]", "Temperature [Celsius]", "Pressure [bar]"), csv[1]);
             Assert.Equal(2 + 42, csv.Length); // 166 samples at 2 Hz in intervals of 2 s
 
             // interval 10:00:10 holds the samples 20 to 23
@@ -37,7 +38,7 @@ namespace AccLib.Tests
             var magnitudes = samples.Select(s => Math.Sqrt(s[0] * s[0] + s[1] * s[1] + s[2] * s[2])).ToList();
             double absolute = magnitudes.Average();
             Assert.Contains(string.Join(Sep, "10:00:10", samples.Average(s => s[0]).ToString("F2"), samples.Average(s => s[1]).ToString("F2"), samples.Average(s => s[2]).ToString("F2"),
-                absolute.ToString("F2"), magnitudes.Average(m => (m - absolute) * (m - absolute)).ToString("F3"), "21"), csv);
+                absolute.ToString("F2"), magnitudes.Average(m => (m - absolute) * (m - absolute)).ToString("F3"), "21", ""), csv);
         }
 
         [Fact]

@@ -12,6 +12,7 @@ namespace AccLib.Model
 		#region attributes
 		private readonly BinFile _binFile;
 		private readonly SelectedDay _selectedDay;
+		private static readonly DataLine[] NoData = new DataLine[Globals.SecondsInDay];
 		#endregion
 
 		#region constructors
@@ -21,7 +22,7 @@ namespace AccLib.Model
 		public DailyDataSet()
 		{
 			Exist = false;
-			ReducedData = new DataLine[Globals.SecondsInDay];
+			ReducedData = NoData;
 		}
 
 		public DailyDataSet(BinFile binFile, SelectedDay selectedDay)
