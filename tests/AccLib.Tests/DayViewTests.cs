@@ -23,6 +23,7 @@ namespace AccLib.Tests
             Assert.Equal(10 + 10 / 3600.0, accX.Line[5].X, 9);
             Assert.Equal(Enumerable.Range(20, 4).Average(k => Varying(k)[0] / 32.0), accX.Line[5].Y, 9);
             Assert.Equal(21, lines["Temperature"].Line[0].Y);
+            Assert.True(lines["AccAbsolute"].Line[5].Y > 0 && lines["AccVariance"].Line[5].Y > 0);
             Assert.False(lines["MagX"].IsVisible);
             Assert.False(lines["Pressure"].IsVisible);
 

@@ -95,12 +95,12 @@ namespace AccLib.Tests
             Assert.Equal(string.Join(Sep, "UTC DateTime", "Activity X[0..255]", "Activity Y[0..255]", "Activity Z[0..255]"), csv[1]);
             Assert.Equal(new[] { string.Join(Sep, "10:00:00", "10", "0", "200") }, csv.Skip(2));
 
-            // +/-16g: a step of 0.18758 g is 1.5 steps of 16g / 128, so 255 raw steps are capped
+            // +/-16g: a step of 0.18758 g is 1.5 steps of 16g / 128, so 255 raw steps are capped and 10 are 15
             var motion = await Open(Write(folder, "vm.bin", VertexMotionHeader(77, VMAcc),
-                Sector(Day1.AddHours(10), VMAcc, 1, 3, 123, Enumerable.Range(0, 498).Select(k => (byte)(k / 3 % 2 == 0 ? 0x80 : 0x7F)).ToArray())));
+                Sector(Day1.AddHours(10), VMAcc, 1, 3, 123, Enumerable.Range(0, 166).SelectMany(k => new byte[] { (byte)(k % 2 == 0 ? 0x80 : 0x7F), (byte)(k % 2 * 10), 5 }).ToArray())));
             motion.ExportVm.IsAccXYZExported = true;
             await ExportAs(motion, processed: false);
-            Assert.Equal(string.Join(Sep, "10:00:00", "255", "255", "255"), Csv(motion.ExportVm.ExportPath, @"ActivityData_77\2024\03 Mar\04\2024-03-04.csv")[2]);
+            Assert.Equal(string.Join(Sep, "10:00:00", "255", "15", "0"), Csv(motion.ExportVm.ExportPath, @"ActivityData_77\2024\03 Mar\04\2024-03-04.csv")[2]);
         }
 
         [Fact]
