@@ -104,6 +104,26 @@ namespace AccLib.Tests
         }
 
         [Fact]
+        public async Task ExportsActivityOnlyFromTheAccelerationFile()
+        {
+            string folder = NewFolder();
+            byte[] magSamples = Enumerable.Range(0, 498).Select(k => (byte)(k % 20)).ToArray();
+            string mag = Write(folder, "mag.bin", VertexPlusHeader(1234, 4, 2, 8, 40),
+                Sector(Day1.AddHours(10), 0x03, 1, 21, 0x10, magSamples), Sector(Day1.AddDays(2).AddHours(10), 0x03, 1, 21, 0x10, magSamples));
+            var vm = await Open(mag, VertexPlusFile(folder));
+            vm.ExportVm.IsMagXYZExported = true;
+            await ExportAs(vm, processed: false);
+
+            foreach (string day in new[] { @"04\2024-03-04.csv", @"06\2024-03-06.csv" })
+            {
+                var csv = Csv(vm.ExportVm.ExportPath, @"ActivityData_1234\2024\03 Mar\" + day);
+                Assert.Equal(1, csv.Count(line => line.StartsWith("DeviceID")));
+                Assert.Equal(new[] { "10:00:00" }, csv.Skip(2).Select(line => line.Split(new[] { Sep }, StringSplitOptions.None)[0]));
+            }
+            Assert.DoesNotContain("Error", vm.Output);
+        }
+
+        [Fact]
         public async Task SplitsIntervalsAtTheirBoundaryAndTheDayAtMidnight()
         {
             var vm = await Open(Write(NewFolder(), "acc.bin", VertexPlusHeader(1234, 4, 2, 8, 40),

@@ -318,6 +318,9 @@ namespace AccLib.ViewModels
                 ///One File per DataType
                 foreach (BinFile binFile in _vm.BinFiles)
                 {
+                    //Activity is computed from acceleration only
+                    if (IsActivityDataExported && binFile.BinFileHeader.DataType != DataSector.EnumDataType.VPAcc && binFile.BinFileHeader.DataType != DataSector.EnumDataType.VMAcc)
+                        continue;
                     switch (binFile.BinFileHeader.DataType)
                     {
                         case DataSector.EnumDataType.VPAcc:
