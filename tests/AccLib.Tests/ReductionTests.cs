@@ -127,7 +127,8 @@ namespace AccLib.Tests
         public async Task SplitsIntervalsAtTheirBoundaryAndTheDayAtMidnight()
         {
             var vm = await Open(Write(NewFolder(), "acc.bin", VertexPlusHeader(1234, 4, 2, 8, 40),
-                VertexPlusSector(Day1.AddHours(23).AddMinutes(59), k => new sbyte[] { (sbyte)k, 0, 32 })));
+                VertexPlusSector(Day1.AddHours(23).AddMinutes(59), k => new sbyte[] { (sbyte)k, 0, 32 }),
+                VertexPlusSector(Day1.AddDays(1).AddSeconds(23), k => new sbyte[] { 0, 0, 32 })));
             vm.UpdateDataForSelectedDay(Day1);
 
             var set = vm.SelectedDayVm.SelectedDay.DailyAccTmpSet;
@@ -138,6 +139,13 @@ namespace AccLib.Tests
             Assert.Equal(1.5 / 32, intervals[0].Data[0], 9);
             Assert.Equal(5.5 / 32, intervals[1].Data[0], 9);
             Assert.Equal(86398, intervals.Last().Time);
+
+            // the next day starts with them
+            vm.UpdateDataForSelectedDay(Day1.AddDays(1));
+            var next = vm.SelectedDayVm.SelectedDay.DailyAccTmpSet.UnprocessedData;
+            Assert.Equal(46 + 166, next.Count);
+            Assert.Equal(0, next[0].Time);
+            Assert.Equal(120 / 32.0, next[0].Data[0], 9);
         }
     }
 }

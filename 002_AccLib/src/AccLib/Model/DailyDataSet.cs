@@ -74,11 +74,14 @@ namespace AccLib.Model
 
 		#region methods
 		/// <summary>
-		/// Reads the samples of the day from the first sector of the day on
+		/// Reads the samples of the day from the first sector of the day on, after those of the day before's last sector that fall on this day
 		/// </summary>
 		public void GetUnprocessedData()
 		{
 			UnprocessedData = new List<DataLine>();
+			// samples after midnight of the day before's last sector belong to this day
+			if (FirstSector.TimePosition > 0 && _binFile.DataSectors[FirstSector.TimePosition - 1].StartTime.Date == _selectedDay.Date.AddDays(-1))
+				UnprocessedData.AddRange(_binFile.DataSectors[FirstSector.TimePosition - 1].GetDataLines().Where(line => line.Time >= Globals.SecondsInDay).Select(line => new DataLine(line.Data, line.Time - Globals.SecondsInDay, line.SampleRate)));
 			for (int i = FirstSector.TimePosition; i < _binFile.DataSectors.Count && _binFile.DataSectors[i].StartTime.Date == _selectedDay.Date; i++)
 			{
 				// samples after midnight belong to the next day
