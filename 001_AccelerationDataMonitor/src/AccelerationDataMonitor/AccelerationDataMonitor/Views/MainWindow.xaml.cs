@@ -71,7 +71,12 @@ namespace AccelerationDataMonitor
                 _vm.ExportVm.CalculateExportSize();
             }
             else if (e.PropertyName == nameof(MainWindowViewModel.IntervalSizeSeconds))
+            {
                 _vm.ExportVm.CalculateExportSize();
+                // the shown day is reduced to the new interval
+                if (DayCalendar.SelectedDate.HasValue)
+                    _vm.UpdateDataForSelectedDay(DayCalendar.SelectedDate.Value);
+            }
         }
 
         private void ExportViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
