@@ -1,3 +1,4 @@
+using log4net.Config;
 using MahApps.Metro;
 using System.Windows;
 
@@ -10,6 +11,8 @@ namespace AccelerationDataMonitor
     {
         protected override void OnStartup(StartupEventArgs e)
         {
+            // log4net reads its appender from App.config before the view model logs "Application started"
+            XmlConfigurator.Configure();
             var theme = ThemeManager.DetectAppStyle(Current);
             base.OnStartup(e);
         }
