@@ -47,16 +47,28 @@ namespace AccLib.Tests
 
             string acc = VertexPlusFile(folder);
             string secondAcc = Write(folder, "acc2.bin", VertexPlusHeader(1234, 4, 2, 8, 40), VertexPlusSector(Day1.AddHours(12), Varying));
-            Assert.Contains("Loaded files must be of different data types", (await Open(acc, secondAcc)).Output);
+            var twoAcc = await Open(acc, secondAcc);
+            Assert.Contains("Loaded files must be of different data types", twoAcc.Output);
+            Assert.DoesNotContain("Successfully loaded files", twoAcc.Output);
+            Assert.False(twoAcc.IsBinFilesLoaded);
+            Assert.Empty(twoAcc.BinFiles);
 
             string old = Write(folder, "old.bin", VertexPlusHeader(1, 4, 2, 1, 20), VertexPlusSector(Day1, Varying));
             Assert.Contains("does not support the firmware version older than 2.1.25", (await Open(old)).Output);
 
-            var headerless = await Open(Write(folder, "plain.bin", VertexPlusSector(Day1, Varying)));
+            // the sensor range is estimated from the middle sector, here one without samples
+            string plain = Write(folder, "plain.bin", VertexPlusSector(Day1, Varying), VertexPlusSector(Day1.AddMinutes(2), Varying),
+                Sector(Day1.AddMinutes(4), VPAcc, 1, 21, 0, new byte[0]), VertexPlusSector(Day1.AddMinutes(6), Varying));
+            var headerless = await Open(plain);
             Assert.Contains("No file header has been loaded!", headerless.Output);
             Assert.Contains("No information about firmware version available", headerless.Output);
             Assert.Equal("Unknown", headerless.BinFileCollectionVm.DeviceID);
             Assert.Equal(Day1, headerless.DateOfFirstData);
+
+            var mixed = await Open(acc, Write(folder, "mag.bin", Sector(Day1, 0x03, 1, 21, 0x10, new byte[498])));
+            Assert.Contains("Error message", mixed.Output); // of a device id or a header that does not match, by the order of loading
+            Assert.False(mixed.IsBinFilesLoaded);
+            Assert.Empty(mixed.BinFiles);
         }
     }
 }

@@ -98,7 +98,7 @@ namespace AccLib
                     int j = 0;
                     while (j < 166 && !(bData[3 * j] == 255 && bData[3 * j + 1] == 255 && bData[3 * j + 2] == 255))
                     { list.Add(Math.Sqrt(((sbyte)bData[3 * j]) * ((sbyte)bData[3 * j]) + ((sbyte)bData[3 * j + 1]) * ((sbyte)bData[3 * j + 1]) + ((sbyte)bData[3 * j + 2]) * ((sbyte)bData[3 * j + 2]))); j++; }
-                    double mean = list.Average();
+                    double mean = list.DefaultIfEmpty().Average();
                     if (j == 166)
                     {
                         if (mean > 12 && mean < 20) { sensorRangeFound = true; VertexPlusSensorRange = 8; }

@@ -99,6 +99,7 @@ namespace AccLib.ViewModels
                     {
                         LogHelper.Log.Error("Error message: " + e.Message + "\nDetails:\n" + e.StackTrace);
                         Output += "Error.\nError message: " + e.Message + "\n";
+                        BinFiles.Clear();
                     }
                     finally
                     {
@@ -112,6 +113,8 @@ namespace AccLib.ViewModels
             {
                 LogHelper.Log.Error("Error message: " + e.Message + "\nDetails:\n" + e.StackTrace);
                 Output += "Error.\nError message: " + e.Message + "\n";
+                BinFiles.Clear();
+                IsBinFilesLoaded = false;
             }
             finally
             {
