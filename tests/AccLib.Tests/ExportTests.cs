@@ -38,6 +38,12 @@ namespace AccLib.Tests
             await Export(vm);
             var yearly = Csv(vm.ExportVm.ExportPath, @"MotionData_1234\2024\2024.csv");
             Assert.StartsWith(Day1.ToString("MM/dd") + Sep + "10:00:00", yearly[2]);
+
+            // a network path, \\server\share\folder; here a folder of this machine, as Mono follows the \ separators
+            string share = NewFolder();
+            vm.ExportVm.ExportPath = share.Replace('/', '\\').Insert(0, "\\");
+            await Export(vm);
+            Assert.Equal(yearly, Csv(share, @"MotionData_1234\2024\2024.csv"));
         }
 
         [Fact]

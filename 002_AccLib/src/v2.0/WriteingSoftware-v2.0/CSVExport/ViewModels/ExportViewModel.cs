@@ -742,14 +742,17 @@ namespace AccLib.ViewModels
 
         private bool CheckDiskAvailableSpace()
         {
+            if (ExportPath.StartsWith(@"\\")) // network path: no drive of this machine to check
+                return true;
             foreach (DriveInfo d in DriveInfo.GetDrives())
             {
-                if (d.IsReady == true && ExportPath.StartsWith(d.Name) && (double)(d.AvailableFreeSpace) > (_vm.ExportVm.EstimatedExportSize * 1073741824.0))
+                if (d.IsReady == true && ExportPath.StartsWith(d.Name, StringComparison.OrdinalIgnoreCase) && (double)(d.AvailableFreeSpace) > (_vm.ExportVm.EstimatedExportSize * 1073741824.0))
                 {
                     LogHelper.Log.Info("Available space on " + d.Name + ": " + d.AvailableFreeSpace + "bytes. " + "\nNeeded space: <" + _vm.ExportVm.EstimatedExportSize + "GByte.");
                     return true;
                 }
             }
+            _vm.Output += "Not enough free space for the export on the drive of " + ExportPath + "\n";
             return false;
         }
 
