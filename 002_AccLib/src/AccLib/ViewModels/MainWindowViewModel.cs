@@ -101,11 +101,8 @@ namespace AccLib.ViewModels
                         Output += "Error.\nError message: " + e.Message + "\n";
                         BinFiles.Clear();
                     }
-                    finally
-                    {
-                        ProgressBinding = 0.0;
-                    }
                 });
+                ProgressBinding = 0.0;
 
                 PrintOpenBinFiles(stopwatch);
             }
@@ -138,7 +135,10 @@ namespace AccLib.ViewModels
                 catch(Exception e)
                 {
                     LogHelper.Log.Error("Error message: " + e.Message + "\nDetails:\n" + e.StackTrace);
-                    Output += "Error.\nError message: " + e.Message + "\n";
+                    lock (BinFiles)
+                    {
+                        Output += "Error.\nError message: " + e.Message + "\n";
+                    }
                 }
             });
 
@@ -175,7 +175,7 @@ namespace AccLib.ViewModels
 
         private void SetDefaultExportSettings()
         {
-            if(DeviceType == BinFile.EnumDeviceType.VertexPlus)
+            if(DeviceType == BinFile.EnumDeviceType.VertexPlus && BinFiles[0].DataSectors.Count > 0)
             {
                 if(BinFiles[0].DataSectors[0].DataType == DataSector.EnumDataType.VPAcc)
                     ExportVm.IsAccXYZExported = true;
@@ -218,13 +218,13 @@ namespace AccLib.ViewModels
             {
                 if (BinFiles[0].BinFileHeader.HeaderFound)
                 {
-                    if(BinFiles[0].BinFileHeader.FwVersion.Major <= 2 && BinFiles[0].BinFileHeader.FwVersion.Minor <= 1 && BinFiles[0].BinFileHeader.FwVersion.Release < 25)
+                    if(new Version(BinFiles[0].BinFileHeader.FwVersion.ToString()) < new Version(2, 1, 25))
                     {
                         string txt = "This software does not support the firmware version older than 2.1.25. \nThere might be errors in displaying and exporting data. \n";
                         Output += txt;
                         LogHelper.Log.Info(txt);
                     }
-                    else if (BinFiles[0].BinFileHeader.FwVersion.Major <= 2 && BinFiles[0].BinFileHeader.FwVersion.Minor <= 7 && BinFiles[0].BinFileHeader.FwVersion.Release < 39)
+                    else if (new Version(BinFiles[0].BinFileHeader.FwVersion.ToString()) < new Version(2, 7, 39))
                     {
                         string txt = "This software does not fully support the firmware version older than 2.7.39. \nThe milliseconds of acceleration data might be incorrect. \n";
                         Output += txt;
@@ -319,7 +319,7 @@ namespace AccLib.ViewModels
                 {
                     BinFileCollectionVm.DeviceID = BinFiles[0].BinFileHeader.DeviceID.ToString();
 
-                    BinFileCollectionVm.FwVersion = DeviceType.Equals(BinFile.EnumDeviceType.VertexPlus) ? BinFiles[0].BinFileHeader.FwVersion.ToString() : BinFiles[0].DataSectors[0].VertexMotionFirmwareVersion.ToString();
+                    BinFileCollectionVm.FwVersion = DeviceType.Equals(BinFile.EnumDeviceType.VertexPlus) ? BinFiles[0].BinFileHeader.FwVersion.ToString() : BinFiles.SelectMany(b => b.DataSectors).FirstOrDefault()?.VertexMotionFirmwareVersion.ToString() ?? "Unknown";
 
                     if (DeviceType.Equals(BinFile.EnumDeviceType.VertexPlus))
                     {
@@ -327,7 +327,7 @@ namespace AccLib.ViewModels
                     }
                     else
                     {
-                        foreach(var binFile in BinFiles)
+                        foreach(var binFile in BinFiles.Where(b => b.DataSectors.Count > 0))
                         {
                             if(binFile.DataSectors[0].DataType.Equals(DataSector.EnumDataType.VMAcc))
                             {
@@ -355,7 +355,7 @@ namespace AccLib.ViewModels
                     if (binfile.BinFileHeader.HeaderFound)
                     {
                         if (binfile.BinFileHeader.DeviceID.ToString() != BinFileCollectionVm.DeviceID) throw (new System.IO.FileLoadException("DeviceId of all loaded files must be equal."));
-                        if ((DeviceType.Equals(BinFile.EnumDeviceType.VertexPlus) ? binfile.BinFileHeader.FwVersion.ToString() : binfile.DataSectors[0].VertexMotionFirmwareVersion.ToString()) != BinFileCollectionVm.FwVersion) throw (new System.IO.FileLoadException("Firmware version of all loaded files must be equal."));
+                        if ((DeviceType.Equals(BinFile.EnumDeviceType.VertexPlus) ? binfile.BinFileHeader.FwVersion.ToString() : binfile.DataSectors.FirstOrDefault()?.VertexMotionFirmwareVersion.ToString() ?? BinFileCollectionVm.FwVersion) != BinFileCollectionVm.FwVersion) throw (new System.IO.FileLoadException("Firmware version of all loaded files must be equal."));
                     } 
                     else
                     {

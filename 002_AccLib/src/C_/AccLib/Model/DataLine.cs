@@ -33,9 +33,9 @@ namespace AccLib.Model
             if (includeMilliSeconds)
             {
                 if (millisecondsSeparated)
-                    return string.Format("{0:D2}:{1:D2}:{2:D2}{4}{3:D2}", t.Hours, t.Minutes, t.Seconds, t.Milliseconds, signBeforeMilliSecs);
+                    return string.Format("{0:D2}:{1:D2}:{2:D2}{4}{3:D3}", t.Hours, t.Minutes, t.Seconds, t.Milliseconds, signBeforeMilliSecs);
                 else
-                    return string.Format("{0:D2}:{1:D2}:{2:D2}:{3:D2}", t.Hours, t.Minutes, t.Seconds, t.Milliseconds);
+                    return string.Format("{0:D2}:{1:D2}:{2:D2}:{3:D3}", t.Hours, t.Minutes, t.Seconds, t.Milliseconds);
             }
             else
             {

@@ -424,8 +424,9 @@ namespace AccLib.ViewModels
             }
         }
 
-        public void ExportBinFiles2Csv(Progress<double> progress = null)
+        public bool ExportBinFiles2Csv(Progress<double> progress = null)
         {
+            bool isExported = true;
             try
             {
                 //One Export per Parallel Task
@@ -444,8 +445,12 @@ namespace AccLib.ViewModels
                         catch (Exception e)
                         {
                             LogHelper.Log.Error("Error.\n\nError message: " + e.Message + "\nDetails:\n" + e.StackTrace);
-                            _vm.Output += "Error while export file: " + ExportFiles[numExportFile].BinFile.FileName + "\n";
-                            _vm.Output += "Error.\nError message: " + e.Message + "\n";                          
+                            lock (ExportFiles)
+                            {
+                                isExported = false;
+                                _vm.Output += "Error while export file: " + ExportFiles[numExportFile].BinFile.FileName + "\n";
+                                _vm.Output += "Error.\nError message: " + e.Message + "\n";
+                            }
                         }
                     });
             }
@@ -453,7 +458,9 @@ namespace AccLib.ViewModels
             {
                 LogHelper.Log.Error("Error.\n\nError message: " + e.Message + "\nDetails:\n" + e.StackTrace);
                 _vm.Output += "Error while exporting files\n";               
+                isExported = false;
             }
+            return isExported;
         }
 
         private bool _IsNotExporting;
@@ -509,12 +516,15 @@ namespace AccLib.ViewModels
                     ExportFiles = GetExportFiles();
 
                     //Exports files parallel
-                    await Task.Run(() => ExportBinFiles2Csv(progress));
+                    bool isExported = await Task.Run(() => ExportBinFiles2Csv(progress));
 
                     stopwatch.Stop();
                     _vm.ProgressBinding = 0.0;
-                    LogHelper.Log.Info("File successfully exported to " + ExportPath + " in " + ((int)stopwatch.Elapsed.TotalSeconds).ToString() + " sec");
-                    _vm.Output += "File successfully exported to " + ExportPath + "\n";
+                    if (isExported)
+                    {
+                        LogHelper.Log.Info("File successfully exported to " + ExportPath + " in " + ((int)stopwatch.Elapsed.TotalSeconds).ToString() + " sec");
+                        _vm.Output += "File successfully exported to " + ExportPath + "\n";
+                    }
                     _vm.Output += "Export time: " + ((int)stopwatch.Elapsed.TotalSeconds) + " seconds" + "\n";
                 }
             }
@@ -681,7 +691,7 @@ namespace AccLib.ViewModels
             ushort exportRate = 1;
             foreach (BinFile currentBinFile in _vm.BinFiles)
             {
-                if (currentBinFile.DataSectors[0].DataType == dataType)
+                if (currentBinFile.DataSectors.Count > 0 && currentBinFile.DataSectors[0].DataType == dataType)
                 {
                     double sum = 0.0;
                     int counter = 0;
