@@ -94,7 +94,7 @@ namespace AccLib.Model
                     sectorNum++;
 
                 while (sectorNum < BinFile.DataSectors.Count &&
-                    BinFileStartIsHigher(sectorNum, firstDayInTimeSplit) &&   //original Datafiles are earlier
+                    SectorIsInTimeSplit(sectorNum, firstDayInTimeSplit) &&   //original Datafiles are earlier
                     SectorIsInExportTimeSpan(sectorNum))                           //Timewindow selection
                 {
                     exportedLinesCount += BinFile.DataSectors[sectorNum].RawData2StringBuilder(sb,
@@ -269,7 +269,7 @@ namespace AccLib.Model
             File.AppendAllText(CsvPath, sb.ToString());
         }
 
-        private bool BinFileStartIsHigher(int sectorNum, DateTime firstDayInTimeSplit)
+        private bool SectorIsInTimeSplit(int sectorNum, DateTime firstDayInTimeSplit)
         {
             bool sectorIsInTimeSplit = false;
             switch (_vm.ExportVm.FileSplitOption)
