@@ -273,7 +273,7 @@ namespace AccLib
 
         public List<DataLine> GetDataLines()
         {
-            List<DataLine> daList = new List<DataLine>();
+            List<DataLine> dataLines = new List<DataLine>();
             try
             {
                 using (FileStream fs = File.Open(BinFile.FileName, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -294,7 +294,7 @@ namespace AccLib
                                 break;
                             }
                         }
-                        daList.Add(new DataLine(GetDataOfLine(rawData, i), GetSecondsSinceDayStart(i), SampleRate));
+                        dataLines.Add(new DataLine(GetDataOfLine(rawData, i), GetSecondsSinceDayStart(i), SampleRate));
 
                     }
                 }
@@ -303,7 +303,7 @@ namespace AccLib
             {
                 LogHelper.Log.Error("Error.\n\nError message: " + e.Message + "\nDetails:\n" + e.StackTrace);
             }
-            return daList;
+            return dataLines;
         }
 
         internal uint RawData2StringBuilder(StringBuilder stringBuilder, bool exportVertexPlusTemperature, ExportViewModel.EnumFileSplitOptions splitOption, EnumDataType dataType)
@@ -340,31 +340,31 @@ namespace AccLib
                 if (dataType.Equals(EnumDataType.VPAcc) || dataType.Equals(EnumDataType.VMAcc) || dataType.Equals(EnumDataType.VMMag) || dataType.Equals(EnumDataType.VPMag))
                     csvLine += currentTime.Millisecond.ToString() + separator;
 
-                var daLine = GetDataOfLine(rawData, i);
+                var lineData = GetDataOfLine(rawData, i);
                 switch (DataType)
                 {
                     case EnumDataType.VPAcc:
-                        csvLine += daLine[0].ToString("F2") + separator + daLine[1].ToString("F2") + separator + daLine[2].ToString("F2");
+                        csvLine += lineData[0].ToString("F2") + separator + lineData[1].ToString("F2") + separator + lineData[2].ToString("F2");
                         if (exportVertexPlusTemperature)
                             csvLine += separator + ((sbyte)Temperature).ToString();
                         break;
                     case EnumDataType.VPMag:
-                        csvLine += daLine[0].ToString("F3") + separator + daLine[1].ToString("F3") + separator + daLine[2].ToString("F3");
+                        csvLine += lineData[0].ToString("F3") + separator + lineData[1].ToString("F3") + separator + lineData[2].ToString("F3");
                         if (exportVertexPlusTemperature)
                             csvLine += separator + ((sbyte)Temperature).ToString();
                         break;
                     case EnumDataType.VMAcc:
-                        csvLine += daLine[0].ToString("F2") + separator + daLine[1].ToString("F2") + separator + daLine[2].ToString("F2");
+                        csvLine += lineData[0].ToString("F2") + separator + lineData[1].ToString("F2") + separator + lineData[2].ToString("F2");
                         break;
                     case EnumDataType.VMMag:
-                        csvLine += daLine[0].ToString("F3") + separator + daLine[1].ToString("F3") + separator + daLine[2].ToString("F3");
+                        csvLine += lineData[0].ToString("F3") + separator + lineData[1].ToString("F3") + separator + lineData[2].ToString("F3");
                         break;
                     case EnumDataType.VMPres:
-                        csvLine += daLine[0].ToString("F3");
+                        csvLine += lineData[0].ToString("F3");
                         break;
                     case EnumDataType.VMLight:
                     case EnumDataType.VMTemp:
-                        csvLine += daLine[0].ToString("F2");
+                        csvLine += lineData[0].ToString("F2");
                         break;
                 }
                 stringBuilder.AppendLine(csvLine);

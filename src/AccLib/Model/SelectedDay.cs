@@ -149,21 +149,21 @@ namespace AccLib.Model
 		{
 			StringBuilder sb = new StringBuilder();
 			string listSeparator = CultureInfo.CurrentCulture.TextInfo.ListSeparator;
-			var oaAccTmp = DailyAccTmpSet.ReducedData;
-			var oaAcc = DailyAccSet.ReducedData;
-			var oaMagTmp = DailyMagTmpSet.ReducedData;
-			var oaMag = DailyMagSet.ReducedData;
-			var oaTemp = DailyTempSet.ReducedData;
-			var oaPres = DailyPresSet.ReducedData;
-			var oaLight = DailyLightSet.ReducedData;
-			var dAccTmp = DailyAccTmpSet.Absolutes;
-			var dAcc = DailyAccSet.Absolutes;
-			var daMagTmp = DailyMagTmpSet.Absolutes;
-			var daMag = DailyMagSet.Absolutes;
-			var vdAccTmp = DailyAccTmpSet.Variances;
-			var vdAcc = DailyAccSet.Variances;
-			var vdMagTmp = DailyMagTmpSet.Variances;
-			var vdMag = DailyMagSet.Variances;
+			var reducedAccTmp = DailyAccTmpSet.ReducedData;
+			var reducedAcc = DailyAccSet.ReducedData;
+			var reducedMagTmp = DailyMagTmpSet.ReducedData;
+			var reducedMag = DailyMagSet.ReducedData;
+			var reducedTemp = DailyTempSet.ReducedData;
+			var reducedPres = DailyPresSet.ReducedData;
+			var reducedLight = DailyLightSet.ReducedData;
+			var absolutesAccTmp = DailyAccTmpSet.Absolutes;
+			var absolutesAcc = DailyAccSet.Absolutes;
+			var absolutesMagTmp = DailyMagTmpSet.Absolutes;
+			var absolutesMag = DailyMagSet.Absolutes;
+			var variancesAccTmp = DailyAccTmpSet.Variances;
+			var variancesAcc = DailyAccSet.Variances;
+			var variancesMagTmp = DailyMagTmpSet.Variances;
+			var variancesMag = DailyMagSet.Variances;
 			ExportedLinesCount = 0;
 
 			// Create a string builder
@@ -188,9 +188,9 @@ namespace AccLib.Model
 				{
 					if (DailyAccTmpSet.Exist)
 					{
-						if (oaAccTmp[i] != null)
+						if (reducedAccTmp[i] != null)
 						{
-							strLine += listSeparator + oaAccTmp[i].Data[0].ToString("F2") + listSeparator + oaAccTmp[i].Data[1].ToString("F2") + listSeparator + oaAccTmp[i].Data[2].ToString("F2");
+							strLine += listSeparator + reducedAccTmp[i].Data[0].ToString("F2") + listSeparator + reducedAccTmp[i].Data[1].ToString("F2") + listSeparator + reducedAccTmp[i].Data[2].ToString("F2");
 							isDataRecorded = true;
 						}
 						else
@@ -200,9 +200,9 @@ namespace AccLib.Model
 					}
 					else if (DailyAccSet.Exist)
 					{
-						if (oaAcc[i] != null)
+						if (reducedAcc[i] != null)
 						{
-							strLine += listSeparator + oaAcc[i].Data[0].ToString("F2") + listSeparator + oaAcc[i].Data[1].ToString("F2") + listSeparator + oaAcc[i].Data[2].ToString("F2");
+							strLine += listSeparator + reducedAcc[i].Data[0].ToString("F2") + listSeparator + reducedAcc[i].Data[1].ToString("F2") + listSeparator + reducedAcc[i].Data[2].ToString("F2");
 							isDataRecorded = true;
 						}
 						else
@@ -217,13 +217,13 @@ namespace AccLib.Model
 				{
 					if (DailyAccTmpSet.Exist)
 					{
-						strLine += listSeparator + dAccTmp[i].ToString("F2", CultureInfo.CurrentCulture);
-						if (oaAccTmp[i] != null) isDataRecorded = true;
+						strLine += listSeparator + absolutesAccTmp[i].ToString("F2", CultureInfo.CurrentCulture);
+						if (reducedAccTmp[i] != null) isDataRecorded = true;
 					}
 					else if (DailyAccSet.Exist)
 					{
-						strLine += listSeparator + dAcc[i].ToString("F2", CultureInfo.CurrentCulture);
-						if (oaAcc[i] != null) isDataRecorded = true;
+						strLine += listSeparator + absolutesAcc[i].ToString("F2", CultureInfo.CurrentCulture);
+						if (reducedAcc[i] != null) isDataRecorded = true;
 					}
 				}
 
@@ -232,13 +232,13 @@ namespace AccLib.Model
 				{
 					if (DailyAccTmpSet.Exist)
 					{
-						strLine += listSeparator + vdAccTmp[i].ToString("F3", CultureInfo.CurrentCulture);
-						if (oaAccTmp[i] != null) isDataRecorded = true;
+						strLine += listSeparator + variancesAccTmp[i].ToString("F3", CultureInfo.CurrentCulture);
+						if (reducedAccTmp[i] != null) isDataRecorded = true;
 					}
 					else if (DailyAccSet.Exist)
 					{
-						strLine += listSeparator + vdAcc[i].ToString("F3", CultureInfo.CurrentCulture);
-						if (oaAcc[i] != null) isDataRecorded = true;
+						strLine += listSeparator + variancesAcc[i].ToString("F3", CultureInfo.CurrentCulture);
+						if (reducedAcc[i] != null) isDataRecorded = true;
 					}
 				}
 
@@ -247,16 +247,16 @@ namespace AccLib.Model
 				{
 					if (DailyMagTmpSet.Exist)
 					{
-						if (oaMagTmp[i] != null)
+						if (reducedMagTmp[i] != null)
 						{
-							strLine += listSeparator + oaMagTmp[i].Data[0].ToString("F3") + listSeparator + oaMagTmp[i].Data[1].ToString("F3") + listSeparator + oaMagTmp[i].Data[2].ToString("F3");
+							strLine += listSeparator + reducedMagTmp[i].Data[0].ToString("F3") + listSeparator + reducedMagTmp[i].Data[1].ToString("F3") + listSeparator + reducedMagTmp[i].Data[2].ToString("F3");
 							isDataRecorded = true;
 						}
 						else strLine += listSeparator + listSeparator + listSeparator;
 					}
-					else if (oaMag[i] != null)
+					else if (reducedMag[i] != null)
 					{
-						strLine += listSeparator + oaMag[i].Data[0].ToString("F3") + listSeparator + oaMag[i].Data[1].ToString("F3") + listSeparator + oaMag[i].Data[2].ToString("F3");
+						strLine += listSeparator + reducedMag[i].Data[0].ToString("F3") + listSeparator + reducedMag[i].Data[1].ToString("F3") + listSeparator + reducedMag[i].Data[2].ToString("F3");
 						isDataRecorded = true;
 					}
 					else
@@ -270,13 +270,13 @@ namespace AccLib.Model
 				{
 					if (DailyMagTmpSet.Exist)
 					{
-						strLine += listSeparator + daMagTmp[i].ToString("F2", CultureInfo.CurrentCulture);
-						if (oaMagTmp[i] != null) isDataRecorded = true;
+						strLine += listSeparator + absolutesMagTmp[i].ToString("F2", CultureInfo.CurrentCulture);
+						if (reducedMagTmp[i] != null) isDataRecorded = true;
 					}
 					else if (DailyMagSet.Exist)
 					{
-						strLine += listSeparator + daMag[i].ToString("F2", CultureInfo.CurrentCulture);
-						if (oaMag[i] != null) isDataRecorded = true;
+						strLine += listSeparator + absolutesMag[i].ToString("F2", CultureInfo.CurrentCulture);
+						if (reducedMag[i] != null) isDataRecorded = true;
 					}
 				}
 
@@ -285,13 +285,13 @@ namespace AccLib.Model
 				{
 					if (DailyMagTmpSet.Exist)
 					{
-						strLine += listSeparator + vdMagTmp[i].ToString("F3", CultureInfo.CurrentCulture);
-						if (oaMagTmp[i] != null) isDataRecorded = true;
+						strLine += listSeparator + variancesMagTmp[i].ToString("F3", CultureInfo.CurrentCulture);
+						if (reducedMagTmp[i] != null) isDataRecorded = true;
 					}
 					else if (DailyMagSet.Exist)
 					{
-						strLine += listSeparator + vdMag[i].ToString("F3", CultureInfo.CurrentCulture);
-						if (oaMag[i] != null) isDataRecorded = true;
+						strLine += listSeparator + variancesMag[i].ToString("F3", CultureInfo.CurrentCulture);
+						if (reducedMag[i] != null) isDataRecorded = true;
 					}
 				}
 
@@ -300,27 +300,27 @@ namespace AccLib.Model
 				{
 					if (DailyAccTmpSet.Exist)
 					{
-						if (oaAccTmp[i] != null)
+						if (reducedAccTmp[i] != null)
 						{
-							strLine += listSeparator + oaAccTmp[i].Data[3].ToString();
+							strLine += listSeparator + reducedAccTmp[i].Data[3].ToString();
 							isDataRecorded = true;
 						}
 						else strLine += listSeparator;
 					}
 					else if (DailyMagTmpSet.Exist)
 					{
-						if (oaMagTmp[i] != null)
+						if (reducedMagTmp[i] != null)
 						{
-							strLine += listSeparator + oaMagTmp[i].Data[3].ToString();
+							strLine += listSeparator + reducedMagTmp[i].Data[3].ToString();
 							isDataRecorded = true;
 						}
 						else strLine += listSeparator;
 					}
 					else if (DailyTempSet.Exist)
 					{
-						if (oaTemp[i] != null)
+						if (reducedTemp[i] != null)
 						{
-							strLine += listSeparator + oaTemp[i].Data[0].ToString("F1", CultureInfo.CurrentCulture);
+							strLine += listSeparator + reducedTemp[i].Data[0].ToString("F1", CultureInfo.CurrentCulture);
 							isDataRecorded = true;
 						}
 						else strLine += listSeparator;
@@ -330,9 +330,9 @@ namespace AccLib.Model
 				// air pressure
 				if (_vm.ExportVm.IsPressureExported)
 				{
-					if (oaPres[i] != null)
+					if (reducedPres[i] != null)
 					{
-						strLine += listSeparator + oaPres[i].Data[0].ToString("F4", CultureInfo.CurrentCulture);
+						strLine += listSeparator + reducedPres[i].Data[0].ToString("F4", CultureInfo.CurrentCulture);
 						isDataRecorded = true;
 					}
 					else strLine += listSeparator;
@@ -341,9 +341,9 @@ namespace AccLib.Model
 				// light intensity
 				if (_vm.ExportVm.IsLightExported)
 				{
-					if (oaLight[i] != null)
+					if (reducedLight[i] != null)
 					{
-						strLine += listSeparator + oaLight[i].Data[0].ToString("F2", CultureInfo.CurrentCulture);
+						strLine += listSeparator + reducedLight[i].Data[0].ToString("F2", CultureInfo.CurrentCulture);
 						isDataRecorded = true;
 					}
 					else strLine += listSeparator;

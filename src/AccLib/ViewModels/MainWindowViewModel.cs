@@ -45,7 +45,7 @@ namespace AccLib.ViewModels
         public bool IsBinFilesLoaded { get => isBinFilesLoaded; set { if (isBinFilesLoaded == value) return; isBinFilesLoaded = value; NotifyPropertyChanged(); } }
         public SelectedDayViewModel SelectedDayVm { get => selectedDayVm; set { if (Equals(selectedDayVm, value)) return; selectedDayVm = value; NotifyPropertyChanged(); } }
         public BinFileCollectionViewModel BinFileCollectionVm { get => binFileCollectionVm; set { if (Equals(binFileCollectionVm, value)) return; binFileCollectionVm = value; NotifyPropertyChanged(); } }
-        public ExportViewModel ExportVm { get => exportvm; set { if (Equals(exportvm, value)) return; exportvm = value; NotifyPropertyChanged(); } }
+        public ExportViewModel ExportVm { get => exportVm; set { if (Equals(exportVm, value)) return; exportVm = value; NotifyPropertyChanged(); } }
         public BinFile.EnumDeviceType DeviceType { get => deviceType; set { if (deviceType == value) return; deviceType = value; NotifyPropertyChanged(); } }
         public string Output { get => output; set { if (string.Equals(output, value, StringComparison.Ordinal)) return; output = value; NotifyPropertyChanged(); } }
         public string AboutText { get => aboutText; set { if (string.Equals(aboutText, value, StringComparison.Ordinal)) return; aboutText = value; NotifyPropertyChanged(); } }
@@ -257,7 +257,7 @@ namespace AccLib.ViewModels
         private bool isBinFilesLoaded;
         private SelectedDayViewModel selectedDayVm;
         private BinFileCollectionViewModel binFileCollectionVm;
-        private ExportViewModel exportvm;
+        private ExportViewModel exportVm;
         private BinFile.EnumDeviceType deviceType;
         private string output, aboutText, helpText;
         public Progress<double> Progress;
