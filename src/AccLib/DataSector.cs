@@ -205,8 +205,8 @@ namespace AccLib
                     if (DataType == EnumDataType.VMAcc || DataType == EnumDataType.VMMag || DataType == EnumDataType.VMPres || DataType == EnumDataType.VMLight || DataType == EnumDataType.VMTemp)
                     {
 
-                        VertexMotionFirmwareVersion.Major = (int)(Math.Floor((double)sectorHeaderRaw[13] / 100));
-                        VertexMotionFirmwareVersion.Minor = (int)(Math.Floor(((double)sectorHeaderRaw[13] - (VertexMotionFirmwareVersion.Major * 100)) / 10));
+                        VertexMotionFirmwareVersion.Major = sectorHeaderRaw[13] / 100;
+                        VertexMotionFirmwareVersion.Minor = (sectorHeaderRaw[13] - (VertexMotionFirmwareVersion.Major * 100)) / 10;
                         VertexMotionFirmwareVersion.Release = (sectorHeaderRaw[13] - VertexMotionFirmwareVersion.Major * 100) - VertexMotionFirmwareVersion.Minor * 10;
                     }
                     if (DataType == EnumDataType.VPAcc || DataType == EnumDataType.VPMag)
@@ -346,12 +346,12 @@ namespace AccLib
                     case EnumDataType.VPAcc:
                         csvLine += lineData[0].ToString("F2") + separator + lineData[1].ToString("F2") + separator + lineData[2].ToString("F2");
                         if (exportVertexPlusTemperature)
-                            csvLine += separator + ((sbyte)Temperature).ToString();
+                            csvLine += separator + Temperature.ToString();
                         break;
                     case EnumDataType.VPMag:
                         csvLine += lineData[0].ToString("F3") + separator + lineData[1].ToString("F3") + separator + lineData[2].ToString("F3");
                         if (exportVertexPlusTemperature)
-                            csvLine += separator + ((sbyte)Temperature).ToString();
+                            csvLine += separator + Temperature.ToString();
                         break;
                     case EnumDataType.VMAcc:
                         csvLine += lineData[0].ToString("F2") + separator + lineData[1].ToString("F2") + separator + lineData[2].ToString("F2");

@@ -33,7 +33,7 @@ namespace AccLib
                     DataSectors.Add(new DataSector(i, this, fs));
 
                     if ((numberOfSectors >= 64) && (i % (numberOfSectors / 64) == 0) && (progress != null) && (i!=0))
-                        ((IProgress<double>)progress).Report((1.0 / (double)64) / numOfBinFiles * 90);
+                        ((IProgress<double>)progress).Report((1.0 / 64) / numOfBinFiles * 90);
                 }
 
                 if (DeviceType == EnumDeviceType.VertexPlus)
@@ -50,7 +50,7 @@ namespace AccLib
                 if (DeviceType == EnumDeviceType.VertexPlus)
                 {
                     GetVertexPlusSensorRange(fs);
-                    SByte2VertexPlusSensorRange = (float)VertexPlusSensorRange / 128.0f; 
+                    SByte2VertexPlusSensorRange = VertexPlusSensorRange / 128.0f; 
                 }
             }
         }
@@ -92,7 +92,7 @@ namespace AccLib
                 while (i < DataSectors.Count / 4 && !sensorRangeFound)
                 {
                     byte[] bData = new byte[498];
-                    fs.Position = (int)DataSectors[DataSectors.Count / 2 + i].StorageAddress + 14;
+                    fs.Position = DataSectors[DataSectors.Count / 2 + i].StorageAddress + 14;
                     fs.Read(bData, 0, 498);
                     List<double> list = new List<double>();
                     int j = 0;

@@ -128,7 +128,7 @@ namespace AccLib.Model
                 sb.Capacity = 0;
             }
 
-            (progress as IProgress<double>)?.Report((double)100 / (double)_vm.ExportVm.ExportFiles.Count);
+            (progress as IProgress<double>)?.Report(100.0 / _vm.ExportVm.ExportFiles.Count);
         }
 
         #endregion

@@ -557,7 +557,7 @@ namespace AccLib.ViewModels
                             if ((currentSector.StartTime.Date >= ExportDateStart.Date) && (currentSector.StartTime.Date <= ExportDateEnd))
                                 i++;
                         }
-                        percentageSelected = (double)i / (double)_vm.BinFiles[0].FirstSectorsOfDay.Count;
+                        percentageSelected = (double)i / _vm.BinFiles[0].FirstSectorsOfDay.Count;
                     }
 
                     //Size of time prefix
@@ -600,7 +600,7 @@ namespace AccLib.ViewModels
                         if (IsMagVarianceExported) exportSize += 6.0; //+65.535" + delimiter
                         if (IsLightExported) exportSize += 5.5; //72340.17
                         if (IsPressureExported) exportSize += 6.0; //1044400.0
-                        exportSize *= (1.0 / (double)_vm.IntervalSizeSeconds);//Daten pro Sekunde => 0.2 entspricht 5Werten pro Sekunde
+                        exportSize *= (1.0 / _vm.IntervalSizeSeconds);//Daten pro Sekunde => 0.2 entspricht 5Werten pro Sekunde
                     }
                     else //1 Datei pro DATAType
                     {
@@ -648,7 +648,7 @@ namespace AccLib.ViewModels
                         }
                     }
 
-                    EstimatedExportSize = ((double)_vm.BinFiles[0].FirstSectorsOfDay.Count * percentageSelected) * exportSize * 0.00007759757895553658;//GByte
+                    EstimatedExportSize = (_vm.BinFiles[0].FirstSectorsOfDay.Count * percentageSelected) * exportSize * 0.00007759757895553658;//GByte
                     EstimatedExportSizeLabel = "~" + EstimatedExportSize.ToString("F1") + " GByte";
                 }
 
@@ -756,7 +756,7 @@ namespace AccLib.ViewModels
                 return true;
             foreach (DriveInfo d in DriveInfo.GetDrives())
             {
-                if (d.IsReady == true && ExportPath.StartsWith(d.Name, StringComparison.OrdinalIgnoreCase) && (double)(d.AvailableFreeSpace) > (_vm.ExportVm.EstimatedExportSize * 1073741824.0))
+                if (d.IsReady == true && ExportPath.StartsWith(d.Name, StringComparison.OrdinalIgnoreCase) && d.AvailableFreeSpace > (_vm.ExportVm.EstimatedExportSize * 1073741824.0))
                 {
                     LogHelper.Log.Info("Available space on " + d.Name + ": " + d.AvailableFreeSpace + "bytes. " + "\nNeeded space: <" + _vm.ExportVm.EstimatedExportSize + "GByte.");
                     return true;
