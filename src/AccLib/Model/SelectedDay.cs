@@ -167,7 +167,7 @@ namespace AccLib.Model
 			ExportedLinesCount = 0;
 
 			// Create a string builder
-			for (int i = 0; i < 86400 / _vm.IntervalSizeSeconds; i++)
+			for (int i = 0; i < Globals.SecondsInDay / _vm.IntervalSizeSeconds; i++)
 			{
 				bool isDataRecorded = false;
 				string strLine = "";
