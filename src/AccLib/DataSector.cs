@@ -391,7 +391,7 @@ namespace AccLib
                     if (Resolution == 0)
                     {
                         bytes1 = new byte[] { rawData[line * 6], rawData[(line * 6) + 1] };
-                        bytes2 = new byte[] { rawData[(line * 6) + +2], rawData[(line * 6) + 3] };
+                        bytes2 = new byte[] { rawData[(line * 6) + 2], rawData[(line * 6) + 3] };
                         bytes3 = new byte[] { rawData[(line * 6) + 4], rawData[(line * 6) + 5] };
                     }
                     else

@@ -13,7 +13,7 @@ namespace AccelerationDataMonitor
         {
             // log4net reads its appender from App.config before the view model logs "Application started"
             XmlConfigurator.Configure();
-            var theme = ThemeManager.DetectAppStyle(Current);
+            ThemeManager.DetectAppStyle(Current);
             base.OnStartup(e);
         }
     }

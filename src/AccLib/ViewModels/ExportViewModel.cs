@@ -315,7 +315,7 @@ namespace AccLib.ViewModels
             }
             else
             {
-                ///One File per DataType
+                //One File per DataType
                 foreach (BinFile binFile in _vm.BinFiles)
                 {
                     //Activity is computed from acceleration only
